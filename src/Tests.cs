@@ -152,19 +152,19 @@ namespace PrireLix
         {
             Motion m = new Motion();
             double blink = assets.BlinkCount / assets.BlinkFps;
-            if (column == 0) { Advance(m, assets, 0, 0, false); }
-            else if (column == 1) { Advance(m, assets, 0, 0.5, true); }
-            else if (column == 2) { Advance(m, assets, 0, m.NextBlink + blink / 2, false); }
-            else if (column == 3) { m.Laugh(0); Advance(m, assets, 0, assets.Duration / 2, false); }
-            else if (column == 4) { m.Laugh(0); Advance(m, assets, 0, assets.Duration + Step, false); }
-            else if (column < actions.Length + 5) { m.Play(actions[column - 5], 0); Advance(m, assets, 0, Motion.ActionLength(actions[column - 5]) / 2, false); }
-            else { m.FallAsleep(0); Advance(m, assets, 0, 1, false); }
+            if (column == 0) { Advance(m, assets, 0, false); }
+            else if (column == 1) { Advance(m, assets, 0.5, true); }
+            else if (column == 2) { Advance(m, assets, m.NextBlink + blink / 2, false); }
+            else if (column == 3) { m.Laugh(0); Advance(m, assets, assets.Duration / 2, false); }
+            else if (column == 4) { m.Laugh(0); Advance(m, assets, assets.Duration + Step, false); }
+            else if (column < actions.Length + 5) { m.Play(actions[column - 5], 0); Advance(m, assets, Motion.ActionLength(actions[column - 5]) / 2, false); }
+            else { m.FallAsleep(0); Advance(m, assets, 1, false); }
             return m;
         }
 
-        private static void Advance(Motion m, Assets assets, double from, double to, bool over)
+        private static void Advance(Motion m, Assets assets, double to, bool over)
         {
-            for (double t = from; t < to; t += Step) m.Update(t, over, assets.Duration, assets.BlinkCount / assets.BlinkFps);
+            for (double t = 0; t < to; t += Step) m.Update(t, over, assets.Duration, assets.BlinkCount / assets.BlinkFps);
             m.Update(to, over, assets.Duration, assets.BlinkCount / assets.BlinkFps);
         }
 
