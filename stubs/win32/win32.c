@@ -208,12 +208,13 @@ int GetWindowLong(intptr_t h, int index) {
     return index == -16 && IsWindowVisible(h) ? 0x10000000 : 0;
 }
 
-/* The window that holds the X input focus; none and PointerRoot mean no foreground window. */
+/* The window that holds the X input focus; none, PointerRoot and the root window (which plays the
+   desktop's part, as Progman/WorkerW do on Windows) mean no foreground window. */
 intptr_t GetForegroundWindow(void) {
     Window focus = 0; int revert;
     if (!X()) return 0;
     XGetInputFocus(display, &focus, &revert);
-    return focus == None || focus == PointerRoot ? 0 : (intptr_t)focus;
+    return focus == None || focus == PointerRoot || focus == DefaultRootWindow(display) ? 0 : (intptr_t)focus;
 }
 
 void *CreateCompatibleDC(void *h) {
