@@ -527,7 +527,8 @@ namespace PrireLix
         private Bitmap Decode(byte[] data)
         {
             // Converts any decodable image into a 32bpp premultiplied bitmap of exactly Width by
-            // Height. SourceCopy writes alpha as it is instead of blending over the blank target.
+            // Height. SourceCopy writes alpha as it is instead of blending over the blank target,
+            // and the explicit size keeps the image's own dpi from scaling it.
             using (MemoryStream ms = new MemoryStream(data)) using (Image img = Image.FromStream(ms))
             {
                 if (img.Width != Width || img.Height != Height) throw new InvalidDataException("动作尺寸不一致");
@@ -535,7 +536,7 @@ namespace PrireLix
                 using (Graphics g = Graphics.FromImage(b))
                 {
                     g.CompositingMode = CompositingMode.SourceCopy;
-                    g.DrawImageUnscaled(img, 0, 0);
+                    g.DrawImage(img, 0, 0, Width, Height);
                 }
                 return b;
             }
