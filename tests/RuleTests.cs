@@ -98,7 +98,7 @@ namespace PrireLix
             Assert.Same(Palette.All[5], Palette.ByIndex(5));
             Assert.Equal(3, Palette.IndexOf(Palette.All[3]));
             Assert.Equal(0, Palette.IndexOf(new Palette("sky", "天空蓝", 167, 0.98, 1.02)));
-            Assert.Equal(1, Array.FindAll(Palette.All, p => p.IsOriginal).Length);
+            Assert.Single(Palette.All, p => p.IsOriginal);
             Assert.True(Palette.All[0].IsOriginal);
             // The example of Recolor's comment, then a transparent and a grey pixel, which keep
             // their bytes.
