@@ -91,7 +91,7 @@ namespace PrireLix
             watch = System.Diagnostics.Stopwatch.StartNew();
             timer = new Timer();
             surface = new LayeredSurface();
-            Text = "PrireLix.Source.v1";
+            Text = Native.Title;
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
@@ -168,10 +168,10 @@ namespace PrireLix
 
         protected override void WndProc(ref Message m)
         {
-            // Messages 0x8001 and 0x8002 are handled here and never reach base; 0x8001 sends the
+            // Messages Wake and Status are handled here and never reach base; Wake sends the
             // pet home.
-            if (m.Msg == 0x8001) { ReturnHome(); return; }
-            if (m.Msg == 0x8002)
+            if (m.Msg == Native.Wake) { ReturnHome(); return; }
+            if (m.Msg == Native.Status)
             {
                 // State code by priority: hidden 4, sleeping 5, resting 3, playing 2, looking 1,
                 // else 0; a pet that sleeps while hidden reports 4.
