@@ -15,7 +15,7 @@ sealed class LayeredSurface : IDisposable {
     internal void Update(IntPtr window, Bitmap image, Point location) {
         if (width != image.Width || height != image.Height) Create(image.Width, image.Height);
         // Pixels are locked as 32-bit premultiplied ARGB, 4 bytes each, to match the 32-bit DIB.
-        BitmapData data = image.LockBits(new Rectangle(0, 0, width, height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        BitmapData data = image.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
         // The copy passes through the managed buffer, which also keeps the last frame for Hit.
         try { Marshal.Copy(data.Scan0, buffer, 0, buffer.Length); Marshal.Copy(buffer, 0, bits, buffer.Length); }
         finally { image.UnlockBits(data); }
