@@ -23,12 +23,12 @@ sealed class Gesture {
         Pressed = false;
         // A drag also cancels any pending double click.
         if (Dragged) { lastClick = -100; return false; }
-        bool pet = now - lastClick <= SystemInformation.DoubleClickTime / 1000.0
+        bool doubleClick = now - lastClick <= SystemInformation.DoubleClickTime / 1000.0
             && Math.Abs(p.X - lastClickPoint.X) <= SystemInformation.DoubleClickSize.Width
             && Math.Abs(p.Y - lastClickPoint.Y) <= SystemInformation.DoubleClickSize.Height;
         // A matched pair resets lastClick, so a third click starts a new pair.
-        lastClick = pet ? -100 : now; lastClickPoint = p;
-        return pet;
+        lastClick = doubleClick ? -100 : now; lastClickPoint = p;
+        return doubleClick;
     }
     internal void Cancel() { Pressed = false; Dragged = false; lastClick = -100; }
 }
