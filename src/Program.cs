@@ -587,7 +587,7 @@ namespace PrireLix
             ReleaseTint();
             ClearCache();
             if (eyes != null) foreach (Bitmap b in eyes) if (b != null) b.Dispose();
-            if (blinks != null) foreach (Bitmap[] left in blinks) foreach (Bitmap b in left) if (b != null) b.Dispose();
+            if (blinks != null) foreach (Bitmap[] set in blinks) foreach (Bitmap b in set) if (b != null) b.Dispose();
             cache.Clear();
         }
     }
